@@ -492,9 +492,8 @@ namespace Firmware_Update_Tool
 
                     sendData.AddRange(BitConverter.GetBytes(address));  // Add address
 
-                    // dataLen is a single byte, so this adds exactly one byte, even though the
-                    // frame comment shows two length bytes.
-                    sendData.AddRange(BitConverter.GetBytes(dataLen));  // Add data length
+                    // dataLen goes out as a short, the two length bytes of the frame comment.
+                    sendData.AddRange(BitConverter.GetBytes((short)dataLen));  // Add data length
 
                     sendData.AddRange(data);    // Add data
 
