@@ -388,9 +388,9 @@ namespace Firmware_Update_Tool
                 byte[] recvBuf = ReadDataAll(sp, Command.GetReceiveCount(cmd, 0));
 
                 recvCount = Command.GetReceiveCount(cmd, 0);
-                // The reply is treated as a failure only when all three checks hold: the full
-                // length arrived, the echoed command differs and the status byte is nonzero.
-                if ((recvBuf.Length == recvCount) && (recvBuf[recvCount - 2] != cmd) && (recvBuf[recvCount - 1] != 0))
+                // The reply is a failure when the full length arrived and either the echoed
+                // command differs or the status byte is nonzero.
+                if ((recvBuf != null) && (recvBuf.Length == recvCount) && ((recvBuf[recvCount - 2] != cmd) || (recvBuf[recvCount - 1] != 0)))
                 {
                     return ErrorCode.EraseFailed;
                 }
@@ -501,7 +501,7 @@ namespace Firmware_Update_Tool
 
                     byte[] recvBuf = ReadDataAll(sp, recvCount);
 
-                    if ((recvBuf.Length == recvCount) && (recvBuf[recvCount-2] != cmd) && (recvBuf[recvCount-1] != 0))
+                    if ((recvBuf != null) && (recvBuf.Length == recvCount) && ((recvBuf[recvCount-2] != cmd) || (recvBuf[recvCount-1] != 0)))
                     {
                         return ErrorCode.WriteDataFailed;
                     }
@@ -642,7 +642,7 @@ namespace Firmware_Update_Tool
                             preByteCount = record.Length;
                             preAddress = record.Address;
                         }
-                        else if ((record.Address == (long)(preAddress + preByteCount)) && (preByteCount < 0x80))
+                        else if ((record.Address == (long)(preAddress + preByteCount)) && (preByteCount + record.Length <= 0x80))
                         {
                             buffer.AddRange(record.DataList);
                             // preByteCount is a short, so merged sizes stay well within its range

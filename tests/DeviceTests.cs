@@ -147,6 +147,9 @@ namespace Firmware_Update_Tool.Tests
             Assert.Equal(ErrorCode.Success, Firmware.IO.SendEraseAll(sp));
             Assert.All(Flash(0x4000, 0x3C000), b => Assert.Equal(0xFF, b));
             Assert.Equal(0, fixture.Device.Flash[0x3FFF]);
+
+            Assert.Equal(ErrorCode.EraseFailed, Firmware.IO.SendEraseCmd(sp, 0x50000));
+            Assert.Equal(ErrorCode.PortIsNotOpened, Firmware.IO.SendEraseCmd(Firmware.IO.FindDevice(), (uint)Firmware.Address.SA8));
         }
 
         [Fact]
@@ -174,6 +177,8 @@ namespace Firmware_Update_Tool.Tests
             Assert.Equal(Bytes(300), Flash(0x21000, 300));
 
             Assert.Equal(ErrorCode.SendDataSizeOver, Firmware.IO.SendWriteCmd(sp, 0x22000, Bytes(0x81)));
+            Assert.Equal(ErrorCode.WriteDataFailed, Firmware.IO.SendWriteCmd(sp, 0x20000, Bytes(0x10)));
+            Assert.Equal(ErrorCode.PortIsNotOpened, Firmware.IO.SendWriteCmd(Firmware.IO.FindDevice(), 0x22000, Bytes(0x10)));
         }
 
         [Fact]
@@ -192,6 +197,28 @@ namespace Firmware_Update_Tool.Tests
 
             // 消去していない領域への書き込みは照合で失敗する。
             Assert.Equal(ErrorCode.WriteDataFailed, Firmware.IO.SendWriteAndVerifyCmd(sp, 0x20000, Bytes(0x11).Skip(1).ToList()));
+        }
+
+        [Fact]
+        public void WriteAndVerifyFastMergesContiguousRecordsUpTo0x80Bytes()
+        {
+            // 0x10, 0x0C, 0x10 x 7 : 0x8C バイト連続
+            List<IntelHex.Record> records = new List<IntelHex.Record>();
+            uint address = 0x20000;
+            foreach (int length in new int[] { 0x10, 0x0C, 0x10, 0x10, 0x10, 0x10, 0x10, 0x10, 0x10 })
+            {
+                IntelHex.Record record = new IntelHex.Record();
+                record.Address = address;
+                record.Length = (byte)length;
+                record.DataList = Bytes(length);
+                records.Add(record);
+                address += (uint)length;
+            }
+            Open();
+            Assert.Equal(ErrorCode.Success, Firmware.IO.SendEraseCmd(sp, (uint)Firmware.Address.SA10));
+
+            Assert.Equal(ErrorCode.Success, Firmware.IO.SendWriteAndVerifyFast(sp, records));
+            Assert.Equal(records.SelectMany(r => r.DataList), Flash(0x20000, 0x8C));
         }
     }
 }
