@@ -128,6 +128,11 @@ namespace Firmware_Update_Tool
         public static class IO
         {
             /// <summary>
+            /// 応答を待つ時間(ms)
+            /// </summary>
+            private const int ReadTimeout = 5000;
+
+            /// <summary>
             /// 見つかったポートの中からHDSW41-4Kのものを見つけ、返す。
             /// </summary>
             /// <returns></returns>
@@ -388,9 +393,9 @@ namespace Firmware_Update_Tool
                 byte[] recvBuf = ReadDataAll(sp, Command.GetReceiveCount(cmd, 0));
 
                 recvCount = Command.GetReceiveCount(cmd, 0);
-                // The reply is a failure when the full length arrived and either the echoed
-                // command differs or the status byte is nonzero.
-                if ((recvBuf != null) && (recvBuf.Length == recvCount) && ((recvBuf[recvCount - 2] != cmd) || (recvBuf[recvCount - 1] != 0)))
+                // After a successful send, a missing reply, a different echoed command or a nonzero
+                // status byte is a failure.
+                if ((err == ErrorCode.Success) && ((recvBuf == null) || (recvBuf.Length != recvCount) || (recvBuf[recvCount - 2] != cmd) || (recvBuf[recvCount - 1] != 0)))
                 {
                     return ErrorCode.EraseFailed;
                 }
@@ -501,7 +506,7 @@ namespace Firmware_Update_Tool
 
                     byte[] recvBuf = ReadDataAll(sp, recvCount);
 
-                    if ((recvBuf != null) && (recvBuf.Length == recvCount) && ((recvBuf[recvCount-2] != cmd) || (recvBuf[recvCount-1] != 0)))
+                    if ((err == ErrorCode.Success) && ((recvBuf == null) || (recvBuf.Length != recvCount) || (recvBuf[recvCount-2] != cmd) || (recvBuf[recvCount-1] != 0)))
                     {
                         return ErrorCode.WriteDataFailed;
                     }
@@ -744,9 +749,16 @@ namespace Firmware_Update_Tool
             {
                 try
                 {
-                    // This loop has no timeout, so a device that never answers blocks the calling
-                    // thread here indefinitely.
-                    while (sp.BytesToRead < count) { Thread.Sleep(1); }
+                    // A reply that is not complete within ReadTimeout gives null, as a read error does.
+                    DateTime limit = DateTime.Now.AddMilliseconds(ReadTimeout);
+                    while (sp.BytesToRead < count)
+                    {
+                        if (DateTime.Now > limit)
+                        {
+                            return null;
+                        }
+                        Thread.Sleep(1);
+                    }
 
                     byte[] buf = new byte[count];
 

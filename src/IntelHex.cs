@@ -35,8 +35,12 @@ namespace Firmware_Update_Tool
                 foreach(string str in strList)
                 {
                     recTmp = ParseLine(str);
-                    // ParseLine returns null for a line that does not start with a colon, so such
-                    // a line throws here.
+                    // ParseLine returns null for a line that does not start with a colon, and the
+                    // whole file is rejected.
+                    if (recTmp == null)
+                    {
+                        return null;
+                    }
                     if(recTmp.RecordType == RecordType.EndOfFile)
                     {
                         break;

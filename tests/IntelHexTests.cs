@@ -29,10 +29,11 @@ namespace Firmware_Update_Tool.Tests
         }
 
         [Fact]
-        public void ParseAllRejectsABadChecksumAndASegmentAddress()
+        public void ParseAllRejectsABadChecksumASegmentAddressAndALineThatIsNotARecord()
         {
             Assert.Null(IntelHex.Parser.ParseAll(new List<string> { ":040000003412AA55B8" }));
             Assert.Null(IntelHex.Parser.ParseAll(new List<string> { ":020000021000EC", ":040000003412AA55B7" }));
+            Assert.Null(IntelHex.Parser.ParseAll(new List<string> { "", ":00000001FF" }));
         }
     }
 }
