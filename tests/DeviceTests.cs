@@ -167,7 +167,7 @@ namespace Firmware_Update_Tool.Tests
             // 期待より短い応答は待ちきれずに null になり、残りは次に読める。
             Assert.Equal(ErrorCode.Success, Firmware.IO.SendReadCmd(sp, 0x20000, 0x10));
             Assert.Null(Firmware.IO.ReadDataAll(sp, Firmware.Command.GetReceiveCount(Firmware.Command.Read, 0x11)));
-            Assert.Equal(Bytes(0x10), Firmware.IO.ReadDataAll(sp, Firmware.Command.GetReceiveCount(Firmware.Command.Read, 0x10)).Skip(11));
+            Assert.Equal(Bytes(0x10), Firmware.IO.ReadDataAll(sp, Firmware.Command.GetReceiveCount(Firmware.Command.Read, 0x10)).Skip(Firmware.Command.GetReceiveCount(Firmware.Command.Read, 0)));
         }
 
         [Fact]
