@@ -57,12 +57,12 @@ namespace Firmware_Update_Tool
 
             private static Dictionary<byte, short> payloadWriteByteTable = new Dictionary<byte, short>
             {
-                {GetVersion, (short)1},
-                {CheckMode,(short)1},
-                {SetAppMode, (short)1},
-                {Erase,(short)5},        // 指定したアドレスから(128ブロックを消去する。Addressでの指定)
-                {Read,(short)7},        // 指定したアドレスからcountバイトだけ読み込む。(Addressでの指定)
-                {Write,(short)7},       // 指定したアドレスからcountバイト書き込む。(考慮)
+                {GetVersion, 1},
+                {CheckMode,1},
+                {SetAppMode, 1},
+                {Erase,5},        // 指定したアドレスから(128ブロックを消去する。Addressでの指定)
+                {Read,7},        // 指定したアドレスからcountバイトだけ読み込む。(Addressでの指定)
+                {Write,7},       // 指定したアドレスからcountバイト書き込む。(考慮)
             };
             private static Dictionary<byte, int> payloadReadByteTable = new Dictionary<byte, int>
             {
@@ -531,8 +531,8 @@ namespace Firmware_Update_Tool
 
                 // The reply is header plus 8 status bytes plus the data, so the data starts at
                 // offset 11 (GetReceiveCount with 0).
-                List<byte> buffer = (new List<byte>(ReadDataAll(sp,Command.GetReceiveCount(Command.Read,(short)data.Count)))).
-                                    GetRange(Command.GetReceiveCount(Command.Read,0), (int)(short)data.Count);
+                List<byte> buffer = (new List<byte>(ReadDataAll(sp,Command.GetReceiveCount(Command.Read,data.Count)))).
+                                    GetRange(Command.GetReceiveCount(Command.Read,0), data.Count);
 
                 if (data.SequenceEqual(buffer) == false)
                 {
@@ -619,7 +619,7 @@ namespace Firmware_Update_Tool
 
                         List<byte> recvBuf = (new List<byte>(ReadDataAll(sp, 
                                                 Command.GetReceiveCount(Command.Read, record.Length)))).
-                                            GetRange(Command.GetReceiveCount(Command.Read,0),(int)record.Length);
+                                            GetRange(Command.GetReceiveCount(Command.Read,0),record.Length);
 
                         // receive
                         if (record.DataList.SequenceEqual<byte>(recvBuf) == false)
@@ -647,7 +647,7 @@ namespace Firmware_Update_Tool
                             preByteCount = record.Length;
                             preAddress = record.Address;
                         }
-                        else if ((record.Address == (long)(preAddress + preByteCount)) && (preByteCount + record.Length <= 0x80))
+                        else if ((record.Address == preAddress + preByteCount) && (preByteCount + record.Length <= 0x80))
                         {
                             buffer.AddRange(record.DataList);
                             // preByteCount is a short, so merged sizes stay well within its range
@@ -665,7 +665,7 @@ namespace Firmware_Update_Tool
                             SendReadCmd(sp, preAddress, preByteCount);
 
                             List<byte> recvBuf = (new List<byte>(ReadDataAll(sp, Command.GetReceiveCount(Command.Read, preByteCount)))).
-                                        GetRange(Command.GetReceiveCount(Command.Read, 0), (int)preByteCount);
+                                        GetRange(Command.GetReceiveCount(Command.Read, 0), preByteCount);
 
                             // receive
                             if (buffer.SequenceEqual<byte>(recvBuf) == false)
@@ -700,7 +700,7 @@ namespace Firmware_Update_Tool
 
                     List<byte> recvBuf = (new List<byte>(ReadDataAll(sp,
                                             Command.GetReceiveCount(Command.Read, preByteCount)))).
-                                        GetRange(Command.GetReceiveCount(Command.Read, 0), (int)preByteCount);
+                                        GetRange(Command.GetReceiveCount(Command.Read, 0), preByteCount);
 
                     // receive
                     if (buffer.SequenceEqual<byte>(recvBuf) == false)
@@ -728,7 +728,7 @@ namespace Firmware_Update_Tool
 
                 // Only the two bytes after the 11-byte Read header are kept, and they are reversed
                 // so the higher byte is printed first.
-                List<byte> recvBuf = (new List<byte>( ReadDataAll(sp, Command.GetReceiveCount(Command.Read,(int)count)))).
+                List<byte> recvBuf = (new List<byte>( ReadDataAll(sp, Command.GetReceiveCount(Command.Read,count)))).
                                     GetRange(Command.GetReceiveCount(Command.Read,0), 2);               // Read command of receive count = 8 byte.
                 recvBuf.Reverse();
                 return BitConverter.ToString(recvBuf.ToArray());
