@@ -729,7 +729,7 @@ namespace Firmware_Update_Tool
                 // Only the two bytes after the 11-byte Read header are kept, and they are reversed
                 // so the higher byte is printed first.
                 List<byte> recvBuf = (new List<byte>( ReadDataAll(sp, Command.GetReceiveCount(Command.Read,count)))).
-                                    GetRange(Command.GetReceiveCount(Command.Read,0), 2);               // Read command of receive count = 8 byte.
+                                    GetRange(Command.GetReceiveCount(Command.Read,0), count);               // Read command of receive count = 8 byte.
                 recvBuf.Reverse();
                 return BitConverter.ToString(recvBuf.ToArray());
 

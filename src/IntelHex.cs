@@ -106,8 +106,7 @@ namespace Firmware_Update_Tool
                 // valid record totals 0 modulo 256.
                 for (int i = 1; i < str.Length; i += 2)
                 {
-                    string str2 = str.Substring(i, 2);
-                    sum += Convert.ToInt32(str2, 16);
+                    sum += Convert.ToInt32(str.Substring(i, 2), 16);
                 }
                 return (sum % 256)==0;
             }
